@@ -56,24 +56,22 @@ namespace NotVPR_SideProjecktForVpr_FreeTime
         /// </summary>
         private void ReceiveLoop()
         {
-            byte[] buffer = new byte[1024];
+            var reader = new System.IO.StreamReader(_stream!, System.Text.Encoding.UTF8);
 
             try
             {
                 while (IsRunning && _stream!.CanRead)
                 {
                     // One Read is not one message: a line may arrive split across reads or several
-                    // may arrive together, and a UTF-8 character can be cut at the 1024-byte
-                    // boundary.
-                    int bytesRead = _stream.Read(buffer, 0, buffer.Length);
-                    if (bytesRead > 0)
+                    // may arrive together, so the stream is read a line at a time.
+                    string? received = reader.ReadLine();
+                    if (received != null)
                     {
-                        string received = System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead);
                         MessageReceived?.Invoke(received);
                     }
                     else
                     {
-                        // Zero bytes means the peer closed the stream, so the loop ends.
+                        // A null line means the peer closed the stream, so the loop ends.
                         break;
                     }
                 }
@@ -81,8 +79,9 @@ namespace NotVPR_SideProjecktForVpr_FreeTime
             catch (Exception ex)
             {
                 // Stop closing the stream while Read is blocked also lands here, so a receive
-                // error is reported on normal shutdown too.
-                ErrorOccurred?.Invoke("Receive error: " + ex.Message);
+                // error is reported only while IsRunning, which Stop clears first.
+                if (IsRunning)
+                    ErrorOccurred?.Invoke("Receive error: " + ex.Message);
             }
         }
 

@@ -20,10 +20,9 @@ namespace NotVPR_SideProjecktForVpr_FreeTime
 
                 while (true)
                 {
-                    // Returns null at end of input, which would throw on Equals and go to the
-                    // catch.
-                    string input = Console.ReadLine()!;
-                    if (input.Equals("exit", StringComparison.OrdinalIgnoreCase))
+                    // Returns null at end of input, which ends the program as exit does.
+                    string? input = Console.ReadLine();
+                    if (input == null || input.Equals("exit", StringComparison.OrdinalIgnoreCase))
                         break;
 
                     server.SendMessage(input);

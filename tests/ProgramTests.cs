@@ -62,11 +62,26 @@ namespace NotVPR_SideProjecktForVpr_FreeTime.Tests
             Assert.Contains("Waiting for Bluetooth client connection...\nClient connected.\nReady to communicate.\n", Output());
         }
 
-        [Fact]
-        public void Receive()
+        // One line; two lines in one write; one line in two writes; a line of over 1024 bytes.
+        public static TheoryData<string[]> Writes => new()
         {
-            _peer.GetStream().Write(Encoding.UTF8.GetBytes("hello\n"));
-            WaitFor("Received: hello\n");
+            new[] { "hello\n" },
+            new[] { "привет\nworld\n" },
+            new[] { "hel", "lo\n" },
+            new[] { new string('ж', 600) + "\n" },
+        };
+
+        [Theory]
+        [MemberData(nameof(Writes))]
+        public void Receive(string[] writes)
+        {
+            foreach (string write in writes)
+            {
+                _peer.GetStream().Write(Encoding.UTF8.GetBytes(write));
+                Thread.Sleep(100);
+            }
+            foreach (string line in string.Concat(writes).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                WaitFor($"Received: {line}\n> ");
         }
 
         [Fact]
@@ -88,6 +103,17 @@ namespace NotVPR_SideProjecktForVpr_FreeTime.Tests
             WaitFor("Server stopped.");
             Assert.Equal(0, _peer.GetStream().Read(new byte[1]));
             Assert.True(_main.Join(5000));
+            Thread.Sleep(500); // time for the receive thread to report, were it to
+            Assert.DoesNotContain("Error:", Output());
+        }
+
+        [Fact]
+        public void EndOfInputExits()
+        {
+            WaitFor("Ready to communicate.");
+            _input.Dispose();
+            WaitFor("Server stopped.");
+            Assert.DoesNotContain("Startup failed", Output());
         }
 
         [Fact]
