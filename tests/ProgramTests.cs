@@ -115,7 +115,10 @@ namespace NotVPR_SideProjecktForVpr_FreeTime.Tests
             WaitFor("Server stopped.");
             Assert.DoesNotContain("Startup failed", Output());
         }
+    }
 
+    public class BluetoothServerTests
+    {
         [Fact]
         public void SendMessageBeforeInitReportsError()
         {
