@@ -13,7 +13,7 @@ namespace NotVPR_SideProjecktForVpr_FreeTime
     /// </summary>
     public class BluetoothServer
     {
-        private BluetoothListener _listener;
+        private BluetoothListener? _listener;
         private BluetoothClient? _client;
         private NetworkStream? _stream;
         private Thread? _receiveThread;
