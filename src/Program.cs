@@ -9,7 +9,7 @@ namespace NotVPR_SideProjecktForVpr_FreeTime
             var server = new BluetoothServer();
 
             server.ClientConnected += () => Console.WriteLine("Ready to communicate.");
-            // Trim removes the newline the peer may append, and the prompt is reprinted because
+            // Trim drops the spaces around the line, and the prompt is reprinted because
             // this runs on the receive thread mid-typing.
             server.MessageReceived += msg => Console.WriteLine($"\nReceived: {msg.Trim()}\n> ");
             server.ErrorOccurred += err => Console.WriteLine($"Error: {err}");
